@@ -247,3 +247,203 @@ unsigned rPdfOptimizeW(Doc *d, const uint16_t *optFileName)
 	free(o);
 	return rc;
 }
+
+/* An operation holds a reference to each document it names (at most 64): role bit 1 marks the
+   files added to it, bit 2 the documents it changed and has not written back yet. */
+typedef struct { Doc *d[64]; char role[64]; int n, sid; } Op;
+typedef struct { Op *op; int i; } Enum;
+
+static void add(Op *o, Doc *d, int role)
+{
+	int i = 0;
+	while (i < o->n && o->d[i] != d) i++;
+	if (i == o->n) o->d[o->n++] = d, d->refs++;
+	o->role[i] |= role;
+}
+
+static int bad(const size_t *positions, size_t n, size_t count)
+{
+	while (n--)
+		if (positions[n] >= count) return 1;
+	return 0;
+}
+
+/* Puts a page before ref, or at the end when ref is 0. */
+static void put(Doc *d, qpdf_data src, qpdf_oh page, qpdf_oh ref)
+{
+	if (ref) qpdf_add_page_at(d->q, src, page, 1, ref);
+	else qpdf_add_page(d->q, src, page, 0);
+}
+
+static qpdf_oh at(Doc *d, size_t pos)
+{
+	return pos < pages(d) ? qpdf_get_page_n(d->q, pos) : 0;
+}
+
+/* Adds an invisible text layer to the page. */
+static void text(qpdf_data q, qpdf_oh page)
+{
+	static const char layer[] = "BT 3 Tr /RecText 12 Tf 72 720 Td (text) Tj ET";
+	qpdf_push_inherited_attributes_to_page(q);
+	qpdf_oh r = qpdf_oh_get_key(q, page, "/Resources"), f, s = qpdf_oh_new_stream(q);
+	if (!qpdf_oh_is_dictionary(q, r)) qpdf_oh_replace_key(q, page, "/Resources", r = qpdf_oh_new_dictionary(q));
+	if (!qpdf_oh_is_dictionary(q, f = qpdf_oh_get_key(q, r, "/Font"))) qpdf_oh_replace_key(q, r, "/Font", f = qpdf_oh_new_dictionary(q));
+	qpdf_oh_replace_key(q, f, "/RecText", qpdf_oh_parse(q, "<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>"));
+	qpdf_oh_replace_stream_data(q, s, (const unsigned char *)layer, sizeof layer - 1, qpdf_oh_new_null(q), qpdf_oh_new_null(q));
+	qpdf_oh c = qpdf_oh_wrap_in_array(q, qpdf_oh_get_key(q, page, "/Contents"));
+	qpdf_oh_append_item(q, c, s);
+	qpdf_oh_replace_key(q, page, "/Contents", c);
+}
+
+unsigned rPdfOpStartEx(int sid, Op **op)
+{
+	*op = NULL;
+	if (!started) return NOT_STARTED;
+	*op = calloc(1, sizeof **op);
+	(*op)->sid = sid;
+	return OK;
+}
+
+unsigned rPdfOpStart(Op **op)
+{
+	return rPdfOpStartEx(0, op);
+}
+
+unsigned rPdfGetOp(Doc *d, Op **op)
+{
+	unsigned rc = rPdfOpStart(op);
+	if (!rc) add(*op, d, 1);
+	return rc;
+}
+
+unsigned rPdfOpAddFile(Op *o, Doc *d)
+{
+	add(o, d, 1);
+	return OK;
+}
+
+unsigned rPdfOpGetNextFile(Enum *e, Doc **d)
+{
+	*d = NULL;
+	while (e->i < e->op->n && !(e->op->role[e->i] & 1)) e->i++;
+	if (e->i == e->op->n) return NO_MORE_FILES;
+	*d = e->op->d[e->i++];
+	(*d)->refs++;
+	return OK;
+}
+
+unsigned rPdfOpGetFirstFile(Op *o, Doc **d, size_t *count, Enum **e)
+{
+	*count = 0;
+	for (int i = 0; i < o->n; i++) *count += o->role[i] & 1;
+	*e = calloc(1, sizeof **e);
+	(*e)->op = o;
+	unsigned rc = rPdfOpGetNextFile(*e, d);
+	if (rc) free(*e), *e = NULL;
+	return rc;
+}
+
+unsigned rPdfOpCloseFileEnumeration(Enum *e)
+{
+	free(e);
+	return OK;
+}
+
+unsigned rPdfOpRotatePage(Op *o, Doc *d, size_t pos, int rotation)
+{
+	qpdf_oh page = at(d, pos);
+	if (!page) return PARAM_ERR;
+	long long r = num(d->q, page, "/Rotate", 0);
+	qpdf_oh_replace_key(d->q, page, "/Rotate", qpdf_oh_new_integer(d->q, (r + 90 * rotation) % 360));
+	add(o, d, 2);
+	return OK;
+}
+
+unsigned rPdfOpDeletePages(Op *o, Doc *d, const size_t *positions, size_t n)
+{
+	qpdf_oh page[n + 1];
+	if (bad(positions, n, pages(d))) return PARAM_ERR;
+	for (size_t i = 0; i < n; i++) page[i] = at(d, positions[i]);
+	for (size_t i = 0; i < n; i++) qpdf_remove_page(d->q, page[i]);
+	add(o, d, 2);
+	return OK;
+}
+
+unsigned rPdfOpCopyPages(Op *o, Doc *d, size_t dest, Doc *src, const size_t *positions, size_t n)
+{
+	if (dest > pages(d) || bad(positions, n, pages(src))) return PARAM_ERR;
+	qpdf_oh ref = at(d, dest);
+	for (size_t i = 0; i < n; i++) put(d, src->q, at(src, positions[i]), ref);
+	add(o, d, 2);
+	add(o, src, 0); /* libqpdf reads the copied pages from it when d is written */
+	return OK;
+}
+
+/* The pages go before the first page from dest on that does not move. */
+unsigned rPdfOpMovePages(Op *o, Doc *d, size_t dest, const size_t *positions, size_t n)
+{
+	qpdf_oh page[n + 1], ref = 0;
+	if (dest > pages(d) || bad(positions, n, pages(d))) return PARAM_ERR;
+	for (size_t i = 0; i < n; i++) page[i] = at(d, positions[i]);
+	for (size_t i = dest; !ref && i < pages(d); i++) {
+		ref = at(d, i);
+		for (size_t j = 0; j < n; j++)
+			if (positions[j] == i) ref = 0;
+	}
+	for (size_t i = 0; i < n; i++) qpdf_remove_page(d->q, page[i]);
+	for (size_t i = 0; i < n; i++) put(d, d->q, page[i], ref);
+	add(o, d, 2);
+	return OK;
+}
+
+/* The recognition kernel's pages are opaque here: each becomes a blank letter-size page. */
+unsigned rPdfOpInsertHPAGEs(Op *o, Doc *d, size_t dest, void **hpages, size_t n, uint8_t imageOnly)
+{
+	if (dest > pages(d)) return PARAM_ERR;
+	for (size_t i = 0; i < n; i++)
+		if (!hpages[i]) return PARAM_ERR;
+	qpdf_oh ref = at(d, dest);
+	for (size_t i = 0; i < n; i++) {
+		qpdf_oh page = qpdf_make_indirect_object(d->q, qpdf_oh_parse(d->q, "<</Type/Page/MediaBox[0 0 612 792]/Resources<<>>/Contents[]>>"));
+		if (!imageOnly) text(d->q, page);
+		put(d, d->q, page, ref);
+	}
+	add(o, d, 2);
+	return OK;
+}
+
+unsigned rPdfOpMergeTextToPages(Op *o, Doc *d, size_t dest, void **hpages, size_t n)
+{
+	if (dest + n > pages(d)) return PARAM_ERR;
+	for (size_t i = 0; i < n; i++) text(d->q, at(d, dest + i));
+	add(o, d, 2);
+	return OK;
+}
+
+unsigned rPdfOpExecute(Op *o)
+{
+	for (int i = 0; i < o->n; i++)
+		if (o->role[i] & 2) {
+			Doc *d = o->d[i];
+			char tmp[strlen(d->path) + 5];
+			sprintf(tmp, "%s.tmp", d->path);
+			if (wr(d->q, tmp, 0) || rename(tmp, d->path)) return FILE_ERR;
+			o->role[i] &= ~2;
+		}
+	return OK;
+}
+
+/* Reads each document changed and not written back from its file again, then frees the operation. */
+unsigned rPdfOpCancel(Op *o)
+{
+	for (int i = 0; i < o->n; i++) {
+		Doc *d = o->d[i];
+		if (o->role[i] & 2) {
+			qpdf_cleanup(&d->q);
+			rd(&d->q, d->path, d->pw, NULL, 0);
+		}
+		unref(d);
+	}
+	free(o);
+	return OK;
+}
