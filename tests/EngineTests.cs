@@ -94,9 +94,10 @@ public partial class EngineTests : IDisposable
 		ErrorCheck.RecAPI(PInvoke.rPdfGetPath(doc, out var read));
 		Assert.Equal(path, read);
 		doc.Dispose();
-		using (var encrypted = Open(Encrypted(), "user"))
-			Assert.Equal(new[] { true }, Text(encrypted));
-		Fails(RECERR.PDF_PASSWORD_ERR, PInvoke.rPdfOpen(Encrypted(), "wrong", out _));
+		var encrypted = Encrypted();
+		using (var file = Open(encrypted, "user"))
+			Assert.Equal(new[] { true }, Text(file));
+		Fails(RECERR.PDF_PASSWORD_ERR, PInvoke.rPdfOpen(encrypted, "wrong", out _));
 	}
 
 	[Fact]
