@@ -47,7 +47,7 @@ namespace OmniPageCSDK.RecPDF
 		[DllImport(RECPDFIDLL, CallingConvention = CallingConvention.StdCall)]
 		public static extern RECERR rPdfFileHasText(DocumentHandle handle, UIntPtr position, [MarshalAs(UnmanagedType.I1)] out bool hasText);
 		[DllImport(RECPDFIDLL, CallingConvention = CallingConvention.StdCall)]
-		public static extern RECERR rPdfGetPageCount(DocumentHandle handle, out UIntPtr attribs);
+		public static extern RECERR rPdfGetPageCount(DocumentHandle handle, out UIntPtr pageCount);
 		[DllImport(RECPDFIDLL, CallingConvention = CallingConvention.StdCall)]
 		public static extern RECERR rPdfOpStart(out OperationHandle ophandle);
 		[DllImport(RECPDFIDLL, CallingConvention = CallingConvention.StdCall)]
