@@ -250,7 +250,7 @@ unsigned rPdfOptimizeW(Doc *d, const uint16_t *optFileName)
 
 /* An operation holds a reference to each document it names (at most 64): role bit 1 marks the
    files added to it, bit 2 the documents it changed and has not written back yet. */
-typedef struct { Doc *d[64]; char role[64]; int n, sid; } Op;
+typedef struct { Doc *d[64]; char role[64]; int n; } Op;
 typedef struct { Op *op; int i; } Enum;
 
 static void add(Op *o, Doc *d, int role)
@@ -300,7 +300,6 @@ unsigned rPdfOpStartEx(int sid, Op **op)
 	*op = NULL;
 	if (!started) return NOT_STARTED;
 	*op = calloc(1, sizeof **op);
-	(*op)->sid = sid;
 	return OK;
 }
 
